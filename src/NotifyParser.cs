@@ -120,7 +120,7 @@ namespace ZensaRia
 		}
 
 		/// <summary>
-		/// Each call first resets both item slots, the start time and the comments.
+		/// Each call first resets both item slots, the start time, the markers and the comments.
 		/// </summary>
 		public void	UpdateNotifyInfo(string notify_str)
 		{
@@ -358,6 +358,7 @@ namespace ZensaRia
 			for(int i = 0; i < _info.Length; i++) _info[i] = new Info();
 
             _commentsList.Clear();
+            _markersDict.Clear();
 		}
 		
 		private class Info
