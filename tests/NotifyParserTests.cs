@@ -16,16 +16,10 @@ namespace ZensaRia.Tests {
             return parser;
         }
 
-        private static List<string> Names(NotifyParser.MarkersCollection markers) {
-            List<string> names = new List<string>();
-            foreach (string name in markers) names.Add(name);
-            return names;
-        }
-
-        private static List<string> Texts(NotifyParser.CommentsCollection comments) {
-            List<string> texts = new List<string>();
-            foreach (string text in comments) texts.Add(text);
-            return texts;
+        private static List<string> Collect(IEnumerator<string> items) {
+            List<string> list = new List<string>();
+            while (items.MoveNext()) list.Add(items.Current);
+            return list;
         }
 
         [Fact]
@@ -41,10 +35,10 @@ namespace ZensaRia.Tests {
             Assert.Equal("studio1", parser.GetNextBckgrFileName());
             Assert.Equal(45.5, parser.nextFileDuration);
             Assert.Equal(12.5, parser.startTime);
-            Assert.Equal(new[] { "in", "out" }, Names(parser.Markers));
+            Assert.Equal(new[] { "in", "out" }, Collect(parser.Markers.GetEnumerator()));
             Assert.Equal(1.25, parser.Markers["in"]);
             Assert.Equal(88.0, parser.Markers["out"]);
-            Assert.Equal(new[] { "Hello", "$#after#$Bye" }, Texts(parser.Comments));
+            Assert.Equal(new[] { "Hello", "$#after#$Bye" }, Collect(parser.Comments.GetEnumerator()));
             Assert.Equal("Hello", parser.GetFirstString());
         }
 
@@ -61,7 +55,7 @@ namespace ZensaRia.Tests {
             Assert.Equal(5.0, parser.nextFileDuration);
             Assert.Equal(1, parser.Markers.Length);
             Assert.Equal(1.25, parser.Markers["in"]);
-            Assert.Equal(new[] { "one", "two" }, Texts(parser.Comments));
+            Assert.Equal(new[] { "one", "two" }, Collect(parser.Comments.GetEnumerator()));
         }
 
         [Fact]
@@ -101,7 +95,7 @@ namespace ZensaRia.Tests {
                 "<next_movie file=\"b.avi\" <comment title=\"two\"/>");
             Assert.Equal("a.avi", parser.filePath);
             Assert.Equal(string.Empty, parser.nextFilePath);
-            Assert.Equal(new[] { "one" }, Texts(parser.Comments));
+            Assert.Equal(new[] { "one" }, Collect(parser.Comments.GetEnumerator()));
         }
 
         [Fact]
