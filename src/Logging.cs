@@ -43,10 +43,12 @@ namespace ZensaRia {
 			    // example, "C:\log\air_YYYY_MM_DD.txt" becomes "C:\log\air.txt".
 			    value = ExcludeDate(value);
 			    // Changing the base name closes the current stream and mutex before the new name
-			    // is used.
-			    if (baseFile != value) Clear();
-                baseFile = value;
-                if (Enable) CreateLogName(DateTime.Now.Date, false);
+			    // is used. The writer holds the same lock, so they are not closed under a write.
+			    lock (_reportList) {
+			        if (baseFile != value) Clear();
+                    baseFile = value;
+                    if (Enable) CreateLogName(DateTime.Now.Date, false);
+			    }
 			}
 		}
 		
@@ -121,7 +123,7 @@ namespace ZensaRia {
                     lock (_reportList) {
                         _reportList.Add(new Report(t, s, r));
                         // The loop drains every pending report, including ones left over from an
-                        // earlier pass that could not write.
+                        // earlier call that could not write.
                         int wait = 0;
 
                         // wait untill all reports processed
@@ -143,10 +145,11 @@ namespace ZensaRia {
                                 writer.WriteLine(rpt.ToString(StripTags, TraceSource));
                                 writer.Flush();
                                 // A report is removed only after a successful write, so a failed
-                                // write is retried on the next pass.
+                                // write is retried on the next call.
                                 _reportList.RemoveAt(0);
                             }
                             catch {
+                                return;
                             }
                             finally {
                                 fileLock.ReleaseMutex();
@@ -173,6 +176,11 @@ namespace ZensaRia {
                         if(_dispatcher != null)
                             _dispatcher.Dispose();
                         _dispatcher = null;
+                        // Closes the stream and mutex; reports still queued see disposed and are dropped.
+                        lock (_reportList) {
+                            disposed = true;
+                            Clear();
+                        }
                     }
                 }
             } catch {}

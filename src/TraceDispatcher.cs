@@ -125,14 +125,14 @@ namespace ZensaRia {
                 if(disposing) {
                     // Only the last reference stops the thread and clears the singleton. The next
                     // GetInstanceAddRef then creates a fresh instance.
-                    if((--_refsCount) <= 0) {
-						lock(sync) {
+                    lock(sync) {
+                        if((--_refsCount) <= 0) {
 			                Terminate();
         			        Application.ApplicationExit -= new EventHandler(Application_ApplicationExit);
 							_disposed = true;
 							_instance = null;
+                            GC.SuppressFinalize(this);
 						}
-                        GC.SuppressFinalize(this);
                     }
                 }
                 else {

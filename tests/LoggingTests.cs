@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
+using System.Runtime.InteropServices;
 using Xunit;
 
 namespace ZensaRia.Tests {
@@ -67,6 +68,23 @@ namespace ZensaRia.Tests {
                 logging.Enable = true;
                 logging.AddReport(Day, "src", "Kept");
                 Assert.Equal(new[] { "2021_03_04|05:06:07.08|src|Kept" }, WaitForLines("air_2021_03_04.txt", 1));
+            }
+        }
+
+        [DllImport("libc")]
+        private static extern int symlink(string target, string link);
+
+        [Fact]
+        public void FailingWriteDoesNotHoldTheSharedWriter() {
+            // A day's file that points at /dev/full fails every write.
+            Assert.Equal(0, symlink("/dev/full", Path.Combine(_dir, "full_2021_03_04.txt")));
+            using (Logging full = new Logging())
+            using (Logging other = Create()) {
+                full.BaseFile = Path.Combine(_dir, "full.txt");
+                full.Enable = true;
+                full.AddReport(Day, "full", "Lost");
+                other.AddReport(Day, "other", "Kept");
+                Assert.Single(WaitForLines("air_2021_03_04.txt", 1));
             }
         }
 
