@@ -20,9 +20,9 @@ namespace ZensaRia.Tests {
             Directory.Delete(_dir, true);
         }
 
-        private Logging Create() {
+        private Logging Create(string fileName = "air.txt") {
             Logging logging = new Logging();
-            logging.BaseFile = Path.Combine(_dir, "air.txt");
+            logging.BaseFile = Path.Combine(_dir, fileName);
             logging.Enable = true;
             return logging;
         }
@@ -78,10 +78,8 @@ namespace ZensaRia.Tests {
         public void FailingWriteDoesNotHoldTheSharedWriter() {
             // A day's file that points at /dev/full fails every write.
             Assert.Equal(0, symlink("/dev/full", Path.Combine(_dir, "full_2021_03_04.txt")));
-            using (Logging full = new Logging())
+            using (Logging full = Create("full.txt"))
             using (Logging other = Create()) {
-                full.BaseFile = Path.Combine(_dir, "full.txt");
-                full.Enable = true;
                 full.AddReport(Day, "full", "Lost");
                 other.AddReport(Day, "other", "Kept");
                 Assert.Single(WaitForLines("air_2021_03_04.txt", 1));
