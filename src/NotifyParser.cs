@@ -65,7 +65,7 @@ namespace ZensaRia
 			string retString = string.Empty;
 
 			if(_commentsList.Count != 0)
-				retString =  (string)_commentsList[0];
+				retString =  _commentsList[0];
 			return retString;
 		}
 
@@ -338,9 +338,7 @@ namespace ZensaRia
 		public static double ParceSMPTE(string FileDuration)
 		{
 			double ret_duration = 0;
-			string str = FileDuration;
-			string[] strSplit;
-			strSplit = str.Split(':');
+			string[] strSplit = FileDuration.Split(':');
 			if(strSplit.Length >= 3) 
 			{
 				DoubleConverter _doubleConvert = new DoubleConverter();
@@ -428,7 +426,7 @@ namespace ZensaRia
         /// <summary>
         /// Always exactly two slots: index 0 is current and index 1 is next.
         /// </summary>
-        private Info[] _info = new Info[2];
+        private Info[] _info = new Info[MAX_DEPTH];
 		private List<string>	_commentsList;
 		private Dictionary<string, Double>	_markersDict;
 
