@@ -55,7 +55,6 @@ namespace ZensaRia {
 		private string ExcludeDate(string path) {
 		    if (String.IsNullOrEmpty(path)) return string.Empty;
             const string pattern = @"(_|.)?(\d{2,4})(_|.){1}(\d{1,2})(_|.){1}(\d{1,2})$";
-            Regex re = new Regex(pattern, RegexOptions.IgnoreCase | RegexOptions.Compiled);
 		    return Path.Combine(Path.GetDirectoryName(path), Regex.Replace(Path.GetFileNameWithoutExtension(path), pattern, "") + Path.GetExtension(path));		
         }
 

@@ -41,13 +41,11 @@ namespace ZensaRia {
 				using (StreamReader sr = new StreamReader(name, Encoding.Default, true)) {
 					ArrayList arr = new ArrayList();
 					string str;
-					int index = 0;
 					while ((str = sr.ReadLine()) != null) {
                         SubstItem item = new SubstItem(str, Separators);
 						// Blank lines and lines that start with a separator have an empty pattern
 						// and are skipped.
 						if (!string.IsNullOrEmpty(item.Pattern)) arr.Add(item);
-						index++;
 					}
 					sr.Close();
 					items = (SubstItem[])arr.ToArray(typeof(SubstItem));
