@@ -4,7 +4,6 @@ using System.Threading;
 using System.Collections;
 using System.Windows.Forms;
 using System.Collections.Generic;
-using Exception = System.Exception;
 
 namespace ZensaRia {
     /// <summary>
