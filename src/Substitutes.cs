@@ -95,10 +95,10 @@ namespace ZensaRia {
             public SubstItem(string str, string separators) {
 				if (string.IsNullOrEmpty(str.Trim())) return;
 			    str= str.TrimEnd();
-				string[] _str = str.Split(separators.ToCharArray());
-				if (_str.Length >= 1) _pattern = _str[0];
+				string[] fields = str.Split(separators.ToCharArray());
+				if (fields.Length >= 1) _pattern = fields[0];
 				StringBuilder sb = new StringBuilder();
-				for (int i = 1; i < _str.Length; i++) sb.Append(_str[i]);
+				for (int i = 1; i < fields.Length; i++) sb.Append(fields[i]);
 				_subst = sb.ToString();
 			}
 		}
